@@ -27,6 +27,9 @@ internal sealed class InstanceStore
 
     public string LogFile => Path.Combine(folder, "player.log");
 
+    /// <summary>Whether this instance has settings saved, readable or not.</summary>
+    public bool Saved => File.Exists(Path.Combine(folder, SettingsName));
+
     public InstanceSettings Load()
     {
         return Read(Path.Combine(folder, SettingsName)) ?? new InstanceSettings();

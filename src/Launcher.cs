@@ -8,9 +8,10 @@ internal static class Launcher
     public static void Open(string instance, InstanceSettings settings)
     {
         // An instance saved before keeps its own settings.
-        if (!InstanceStore.All().Any(i => i.Name == instance))
+        var store = new InstanceStore(instance);
+        if (!store.Saved)
         {
-            new InstanceStore(instance).Save(settings);
+            store.Save(settings);
         }
 
         // A supervisor already running for that instance holds its mutex, so this one exits at once.
