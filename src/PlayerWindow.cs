@@ -386,6 +386,15 @@ internal sealed class PlayerWindow : Window
         // ApplyStyle repeats this rule when the mode changes.
         core.Settings.AreBrowserAcceleratorKeysEnabled = options.DevTools || settings.Windowed;
 
+        // The bridge is offered only to documents on the server's scheme, host and port: a page
+        // reached elsewhere, by a link or a redirect, gets no host objects. Set in NavigationStarting,
+        // the setting applies to that navigation's document.
+        var origin = new Uri(server).GetLeftPart(UriPartial.Authority);
+        core.NavigationStarting += (_, e) =>
+        {
+            core.Settings.AreHostObjectsAllowed = Uri.TryCreate(e.Uri, UriKind.Absolute, out var uri)
+                && uri.GetLeftPart(UriPartial.Authority) == origin;
+        };
         core.AddHostObjectToScript("bridge", new Bridge(options.Instance,
             () => Dispatcher.BeginInvoke(() => Application.Current.Shutdown(ExitRestart)),
             json => Dispatcher.BeginInvoke(() => OnConfig(json)),
@@ -399,14 +408,13 @@ internal sealed class PlayerWindow : Window
             () => Dispatcher.BeginInvoke(OnKioskWipe),
             () => Dispatcher.BeginInvoke(OnKioskUnlock)));
         // Exposes the host bridge to page script as window.ObrebexNative on every document. It
-        // does nothing when hostObjects is unavailable.
+        // does nothing when hostObjects is unavailable; on a page of another origin its calls fail.
         await core.AddScriptToExecuteOnDocumentCreatedAsync(InitScript);
 
         if (settings.Token is { } token)
         {
             // The token is written to localStorage only when the page origin equals the server's
             // scheme, host and port. Other sites never receive it.
-            var origin = new Uri(server).GetLeftPart(UriPartial.Authority);
             await core.AddScriptToExecuteOnDocumentCreatedAsync(
                 $"try {{ if (location.origin === {JsonSerializer.Serialize(origin)}) " +
                 $"localStorage.setItem('lk_token', {JsonSerializer.Serialize(token)}); }} catch (e) {{}}");
