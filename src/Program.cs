@@ -87,17 +87,17 @@ static class Program
             int code = child.ExitCode;
             Log.Write(store, $"affichage terminé, code {code}");
 
-            if (code == 43)
+            if (code == PlayerWindow.ExitRemoved)
             {
                 store.Delete();
                 return 0;
             }
 
-            if (code == 0 || code == 3)
+            if (code == 0 || code == PlayerWindow.ExitNoRuntime)
                 return code;
 
             // Restarts at once without recording a crash or sleeping.
-            if (code == 42)
+            if (code == PlayerWindow.ExitRestart)
                 continue;
 
             DateTime now = DateTime.UtcNow;
