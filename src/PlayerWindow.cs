@@ -108,9 +108,9 @@ internal sealed class PlayerWindow : Window
         // Scale factor is capped at 1, so the window only shrinks, never grows. It keeps a margin
         // of 80 px wide and 120 px high inside the work area. Example: a 1920×1080 request on a
         // 1600×900 work area gives min(1520/1920, 780/1080) ≈ 0.72, so about 1390×780.
-        var sc = Math.Min(1.0, Math.Min((m.WorkWidth - 80) / w0, (m.WorkHeight - 120) / h0));
-        var w = (int) (w0 * sc);
-        var h = (int) (h0 * sc);
+        var scale = Math.Min(1.0, Math.Min((m.WorkWidth - 80) / w0, (m.WorkHeight - 120) / h0));
+        var w = (int) (w0 * scale);
+        var h = (int) (h0 * scale);
 
         // Écran PARTAGÉ : quadrillage, chaque instance occupe sa propre case.
         var cols = Math.Max(1, (int) Math.Round((double) m.WorkWidth / w));
@@ -119,9 +119,9 @@ internal sealed class PlayerWindow : Window
         {
             // Rounding can give more cells than truly fit. This second shrink makes cols×w and
             // rows×h stay inside the work area.
-            var cs = Math.Min(1.0, Math.Min((double) m.WorkWidth / (cols * w), (double) m.WorkHeight / (rows * h)));
-            w = (int) (w * cs);
-            h = (int) (h * cs);
+            var cellScale = Math.Min(1.0, Math.Min((double) m.WorkWidth / (cols * w), (double) m.WorkHeight / (rows * h)));
+            w = (int) (w * cellScale);
+            h = (int) (h * cellScale);
             // The slot number wraps modulo the cell count, so two instances can share a cell when
             // more are open than there are cells.
             var slot = Slot(m.Number) % (cols * rows);
@@ -132,9 +132,9 @@ internal sealed class PlayerWindow : Window
 
         // Écran ENTIER
         var step = options.Instance == "default" ? 0 : 40 * (1 + options.Instance.Sum(c => c) % 5);
-        var dx = Math.Clamp(m.WorkX + (m.WorkWidth - w) / 2 + step, m.WorkX, m.WorkX + m.WorkWidth - w);
-        var dy = Math.Clamp(m.WorkY + (m.WorkHeight - h) / 2 + step, m.WorkY, m.WorkY + m.WorkHeight - h);
-        Win.SetWindowPos(hwnd, Win.NoTopMost, dx, dy, w, h, 0x50u);
+        var x = Math.Clamp(m.WorkX + (m.WorkWidth - w) / 2 + step, m.WorkX, m.WorkX + m.WorkWidth - w);
+        var y = Math.Clamp(m.WorkY + (m.WorkHeight - h) / 2 + step, m.WorkY, m.WorkY + m.WorkHeight - h);
+        Win.SetWindowPos(hwnd, Win.NoTopMost, x, y, w, h, 0x50u);
     }
 
     private int Slot(int monitor)
