@@ -29,5 +29,5 @@ sealed class Options
     /// Instance is emitted only when not "default"; DevTools is kept; Child and Uninstall are never
     /// passed on. E.g. instance "a1" with devtools gives "--instance a1 --devtools".
     /// </summary>
-    public IReadOnlyList<string> Persistent => new[] { "--instance", Instance }.Where((_, i) => Instance != "default").Concat(DevTools ? new[] { "--devtools" } : Array.Empty<string>()).ToList();
+    public IReadOnlyList<string> Persistent => new[] { "--instance", Instance }.Where(_ => Instance != "default").Concat(DevTools ? new[] { "--devtools" } : Array.Empty<string>()).ToList();
 }
